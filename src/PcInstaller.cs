@@ -109,7 +109,7 @@ internal static class PcInstallation {
                 // install folder.
                 Process.Start(new ProcessStartInfo(uninstaller, "--uninstall-worker " + Process.GetCurrentProcess().Id) { UseShellExecute = false, CreateNoWindow = true });
             } catch (Exception error) {
-                MessageBox.Show(error.Message, "젤리스쿨 PC 제거", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(error.Message, "젤리스쿨 PC 제거", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             return true;
         }
@@ -136,9 +136,9 @@ internal static class PcInstallation {
                 } catch (ArgumentException) {
                 }
                 RemoveInstalledApp();
-                MessageBox.Show("젤리스쿨 PC를 제거했습니다.", "젤리스쿨 PC 제거", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                MessageBox.Show("젤리스쿨 PC를 제거했습니다.", "젤리스쿨 PC 제거", MessageBoxButtons.OK, MessageBoxIcon.Information);
             } catch (Exception error) {
-                MessageBox.Show("제거를 완료하지 못했습니다.\n" + error.Message, "젤리스쿨 PC 제거", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show("제거를 완료하지 못했습니다.\n" + error.Message, "젤리스쿨 PC 제거", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             return true;
         }
